@@ -599,7 +599,7 @@ namespace FolderOrg
                 AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 Padding = new Padding(10, 4, 10, 6), Margin = new Padding(0, 0, 0, 8),
             };
-            var fp = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true,
+            var fp = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = true };
             g.Controls.Add(fp);
             return g;
