@@ -31,9 +31,8 @@ namespace FolderOrg
                 if (Failed) return "실패 · " + Error;
                 if (!CanMove) return Note;
                 if (!Checked) return "제외";
-                string what = Old ? string.Format("오래됨({0}일) · ", Days) : "";
-                if (IsDir) what += string.Format("파일 {0:N0}개{1} · ", Count, CountMore ? " 넘게" : "");
-                return what + (Recycle ? "휴지통으로 보낼 예정" : "옮길 예정");
+                string what = Old ? string.Format("{0}일 지남", Days) : "옮길 예정";
+                return IsDir ? string.Format("파일 {0:N0}개{1} · ", Count, CountMore ? " 넘게" : "") + what : what;
             }
         }
     }

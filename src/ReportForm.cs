@@ -37,7 +37,7 @@ namespace FolderOrg
             };
             words = new TextBox { Multiline = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Vertical };
             var lblInfo = new Label { AutoSize = true, ForeColor = AppInfo.Dim, Margin = new Padding(0, 8, 0, 4),
-                Text = "함께 보낼 내용 (개인 파일은 담지 않습니다)" };
+                Text = "함께 보낼 내용" };
             info = new TextBox
             {
                 Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Both, WordWrap = false,
