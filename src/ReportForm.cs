@@ -13,14 +13,7 @@ namespace FolderOrg
 
         public ReportForm(Settings s, IEnumerable<string> failures)
         {
-            Ui.AutoScale(this);
-            Text = "오류 신고";
-            Font = Ui.Font;
-            Icon = AppInfo.AppIcon;
-            ClientSize = new Size(560, 520);
-            MinimizeBox = MaximizeBox = false;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
+            Ui.Dialog(this, "오류 신고", new Size(560, 520));
 
             var main = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new Padding(12) };
             main.RowStyles.Add(new RowStyle(SizeType.AutoSize));

@@ -12,14 +12,7 @@ namespace FolderOrg
 
         public RulesForm()
         {
-            Ui.AutoScale(this);
-            Text = "규칙";
-            Font = Ui.Font;
-            Icon = AppInfo.AppIcon;
-            ClientSize = new Size(600, 400);
-            MinimizeBox = MaximizeBox = false;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
+            Ui.Dialog(this, "규칙", new Size(600, 400));
 
             grid = new DataGridView
             {
