@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -10,6 +12,14 @@ namespace FolderOrg.Tests
 {
     public class TrayTests : TempDirs
     {
+        /// <summary>Runs what the tray posts back on the test's own thread, as Application.Run would.</summary>
+        sealed class Here : SynchronizationContext
+        {
+            readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+            public override void Post(SendOrPostCallback d, object state) { work.Add(() => d(state)); }
+            public void RunUntil(Task t) { while (!t.IsCompleted) if (work.TryTake(out Action a, 50)) a(); }
+        }
+
         [Fact]
         public void The_sign_in_entry_follows_the_two_automatic_options()
         {
@@ -36,18 +46,24 @@ namespace FolderOrg.Tests
         public void A_tray_sort_moves_new_files_and_leaves_what_an_undo_put_back()
         {
             string a = Put("a.pdf"), b = Put("b.pdf");
+            var xunit = SynchronizationContext.Current;
             var app = new TrayApp(new Settings { Target = Target, HasTarget = true }, true, false, null);
+            var here = new Here();
+            SynchronizationContext.SetSynchronizationContext(here);
             try
             {
                 app.Keep(new UndoResult { Paths = { b } });
-                Task t = app.AutoSort();
-                while (!t.IsCompleted) Application.DoEvents();
+                here.RunUntil(app.AutoSort());
                 Assert.False(app.Busy);
                 Assert.False(File.Exists(a));
                 Assert.True(File.Exists(Path.Combine(Target, "문서", "a.pdf")));
                 Assert.True(File.Exists(b));
             }
-            finally { app.ExitThread(); }
+            finally
+            {
+                app.ExitThread();
+                SynchronizationContext.SetSynchronizationContext(xunit);
+            }
         }
 
         [Fact]
