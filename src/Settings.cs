@@ -39,10 +39,9 @@ namespace FolderOrg
 
         static string FilePath { get { return Path.Combine(AppInfo.DataDir, "settings.txt"); } }
 
-        static FieldInfo[] Fields
-        {
-            get { return typeof(Settings).GetFields(BindingFlags.Public | BindingFlags.Instance); }
-        }
+        const BindingFlags Saved = BindingFlags.Public | BindingFlags.Instance;   // 저장하는 값은 공개 필드
+
+        static FieldInfo[] Fields { get { return typeof(Settings).GetFields(Saved); } }
 
         public Settings Clone() { return (Settings)MemberwiseClone(); }
 
@@ -68,8 +67,7 @@ namespace FolderOrg
             foreach (string line in lines)
             {
                 int eq = line.IndexOf('=');
-                FieldInfo f = eq < 0 ? null : typeof(Settings).GetField(line.Substring(0, eq),
-                    BindingFlags.Public | BindingFlags.Instance);
+                FieldInfo f = eq < 0 ? null : typeof(Settings).GetField(line.Substring(0, eq), Saved);
                 if (f == null) continue;
                 string v = line.Substring(eq + 1);
                 try
