@@ -1051,6 +1051,7 @@ namespace FolderOrg
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
+            UiToSettings();                       // [정리 후 폴더 열기]를 막 바꿨어도 지금 화면대로
             settings.Save();
             SetRunning(true);
             string dir = shownDir;
