@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 // The tests share the process-wide IZ_ variables, so they run one at a time.
@@ -48,5 +51,14 @@ namespace FolderOrg.Tests
             Environment.SetEnvironmentVariable("IZ_UPDATE_URL", null);
             try { Directory.Delete(root, true); } catch { }
         }
+    }
+
+    /// <summary>Runs what the program posts back on the test's own thread, as Application.Run would (Mono's own context posts to the first UI thread).</summary>
+    sealed class Here : SynchronizationContext
+    {
+        readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+        public override void Post(SendOrPostCallback d, object state) { work.Add(() => d(state)); }
+        public void RunOne() { if (work.TryTake(out Action a, 10)) a(); }
+        public void RunUntil(Task t) { while (!t.IsCompleted) RunOne(); }
     }
 }

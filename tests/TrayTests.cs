@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -10,14 +9,6 @@ namespace FolderOrg.Tests
 {
     public class TrayTests : TempDirs
     {
-        /// <summary>Runs what the tray posts back on the test's own thread, as Application.Run would.</summary>
-        sealed class Here : SynchronizationContext
-        {
-            readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
-            public override void Post(SendOrPostCallback d, object state) { work.Add(() => d(state)); }
-            public void RunUntil(Task t) { while (!t.IsCompleted) if (work.TryTake(out Action a, 50)) a(); }
-        }
-
         [Fact]
         public void The_sign_in_entry_follows_the_two_automatic_options()
         {

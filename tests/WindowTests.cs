@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
@@ -14,14 +13,6 @@ namespace FolderOrg.Tests
     /// <summary>The main window as the tray shows it, with stubs/xdg-open as the opener.</summary>
     public class WindowTests : TempDirs
     {
-        /// <summary>Runs what the window posts back on the test's own thread, as Application.Run would (Mono's own context posts to the first UI thread).</summary>
-        sealed class Here : SynchronizationContext
-        {
-            readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
-            public override void Post(SendOrPostCallback d, object state) { work.Add(() => d(state)); }
-            public void RunOne() { if (work.TryTake(out Action a, 10)) a(); }
-        }
-
         readonly SynchronizationContext xunit = SynchronizationContext.Current;
         readonly Here here = new Here();
         readonly string log;
