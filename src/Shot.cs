@@ -37,7 +37,7 @@ namespace FolderOrg
             f.Shown += (s, e) => wait.Start();
         }
 
-        static IEnumerable<Control> All(Control c)
+        internal static IEnumerable<Control> All(Control c)
         {
             return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
         }

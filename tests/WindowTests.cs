@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -42,14 +41,9 @@ namespace FolderOrg.Tests
 
         string[] Opened() { return File.Exists(log) ? File.ReadAllLines(log) : new string[0]; }
 
-        static IEnumerable<Control> All(Control c)
-        {
-            return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
-        }
-
         static T Find<T>(Form f, string text = null) where T : Control
         {
-            return All(f).OfType<T>().First(c => text == null || c.Text == text);
+            return Shot.All(f).OfType<T>().First(c => text == null || c.Text == text);
         }
 
         /// <summary>Shows the window on folder, with a.pdf in it, through the tray and waits for its list.</summary>
