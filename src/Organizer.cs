@@ -723,7 +723,8 @@ namespace FolderOrg
             string root = Path.GetPathRoot(original);
             // Each user's bin on a drive is a folder named by that user's SID under the drive
             // root.
-            string sid = WindowsIdentity.GetCurrent().User?.Value;
+            string sid;
+            using (var me = WindowsIdentity.GetCurrent()) sid = me.User?.Value;
             if (root == null || sid == null) return null;
             string bin = Path.Combine(root, "$Recycle.Bin", sid);
             if (!Directory.Exists(bin)) return null;
