@@ -1045,7 +1045,7 @@ namespace FolderOrg
             if (shownDir == null) return;
             // This count covers only movable checked rows. An empty pick shows a message and
             // starts no run.
-            if (items.Where(i => i.CanMove && i.Checked).ToList().Count == 0)
+            if (!items.Any(i => i.CanMove && i.Checked))
             {
                 MessageBox.Show(this, "옮길 파일이 없습니다.", "Lorvex Folder Organizer",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -276,9 +276,9 @@ namespace FolderOrg
                 else
                 {
                     // The first rule in list order whose set holds the extension wins. With no
-                    // match the default tuple's Item1 is null and the Other rule is used. A file
+                    // match the default tuple's Rule is null and the Other rule is used. A file
                     // with no extension looks up "".
-                    Rule r = byRule.FirstOrDefault(x => x.Item2.Contains(ext.TrimStart('.'))).Item1 ?? rest;
+                    Rule r = byRule.FirstOrDefault(x => x.Set.Contains(ext.TrimStart('.'))).Rule ?? rest;
                     if (r == null) { Skip(it, "규칙에 없음 · 그대로"); continue; }
                     to = s.Sort == SortMode.Type ? r.Folder.Trim() : Path.Combine(r.Folder.Trim(), mon);
                 }
