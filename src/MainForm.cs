@@ -15,7 +15,7 @@ namespace FolderOrg
     {
         static readonly Size Design = new Size(820, 742);
         static readonly Color Gray = Color.FromArgb(165, 165, 165);
-        static readonly Color Text0 = Color.FromArgb(30, 30, 30);
+        static readonly Color TextColor = Color.FromArgb(30, 30, 30);
 
         readonly Settings settings;
         readonly ToolTip tip = new ToolTip();
@@ -23,7 +23,7 @@ namespace FolderOrg
         /// <summary>
         /// Paths the user unchecked. Windows paths ignore case, so lookups here do too.
         /// </summary>
-        readonly HashSet<string> unchecked_ = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        readonly HashSet<string> uncheckedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         List<PlanItem> items = new List<PlanItem>();
         string shownDir;                      // 목록을 채운 폴더(없으면 null)
         string menuFolder;                    // 탐색기 우클릭으로 연 폴더(이번 실행만)
@@ -452,7 +452,7 @@ namespace FolderOrg
             };
             guideHead = new Label
             {
-                AutoSize = true, Font = Ui.BigBold, ForeColor = Text0,
+                AutoSize = true, Font = Ui.BigBold, ForeColor = TextColor,
                 Anchor = AnchorStyles.None, Margin = new Padding(0, 0, 0, 8),
                 TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
             };
@@ -656,7 +656,7 @@ namespace FolderOrg
             int x = e.Bounds.X + (int)(5 * Ui.K(list));
             CheckBoxRenderer.DrawCheckBox(g, new Point(x, e.Bounds.Y + (e.Bounds.Height - box.Height) / 2), HeaderState());
             var r = new Rectangle(x + box.Width + (int)(8 * Ui.K(list)), e.Bounds.Y, e.Bounds.Width, e.Bounds.Height);
-            TextRenderer.DrawText(g, e.Header.Text, list.Font, r, Text0,
+            TextRenderer.DrawText(g, e.Header.Text, list.Font, r, TextColor,
                 TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
         }
 
@@ -677,7 +677,7 @@ namespace FolderOrg
 
             bool skipped = !it.CanMove;
             bool on = it.CanMove && it.Old && it.Checked && !it.Failed;   // 오래된 파일이 체크된 행은 강조색으로
-            Color fore = skipped ? Gray : on ? AppInfo.Accent : Text0;
+            Color fore = skipped ? Gray : on ? AppInfo.Accent : TextColor;
             Font f = list.Font;
 
             string text;
@@ -785,7 +785,7 @@ namespace FolderOrg
             }
             // A manual exclusion of this path is dropped, so the rebuilt list shows only the new
             // always-kept state.
-            unchecked_.Remove(it.Path);
+            uncheckedPaths.Remove(it.Path);
             Preview();
         }
 
@@ -802,7 +802,7 @@ namespace FolderOrg
             foreach (var it in picked)
             {
                 it.Checked = check;
-                if (check) unchecked_.Remove(it.Path); else unchecked_.Add(it.Path);
+                if (check) uncheckedPaths.Remove(it.Path); else uncheckedPaths.Add(it.Path);
             }
             list.Invalidate();
             UpdateCounts();
@@ -819,7 +819,7 @@ namespace FolderOrg
                 if (it.CanMove && !it.Done)
                 {
                     it.Checked = check;
-                    if (check) unchecked_.Remove(it.Path); else unchecked_.Add(it.Path);
+                    if (check) uncheckedPaths.Remove(it.Path); else uncheckedPaths.Add(it.Path);
                 }
             }
             list.Invalidate();
@@ -910,7 +910,7 @@ namespace FolderOrg
             string why = Organizer.CheckTarget(dir);
             // Exclusions are kept only when the same folder is built again. Paths from another
             // folder would never match, so they are dropped.
-            if (!SameDir(dir, shownDir)) unchecked_.Clear();
+            if (!SameDir(dir, shownDir)) uncheckedPaths.Clear();
             if (why != null)    // 고른 폴더를 정리할 수 없다 — 목록을 비우고 까닭을 보여 준다
             {
                 // Loading turns false at once. The cancelled source is disposed by the finally of
@@ -935,9 +935,9 @@ namespace FolderOrg
             // changing the settings it reads.
             Settings snap = settings.Clone();           // 백그라운드에서 써도 실행 도중 설정이 바뀌지 않게
             var rules = Rules.Load();
-            // A copy, because Toggle and CheckAll change unchecked_ on the UI thread while Plan
+            // A copy, because Toggle and CheckAll change uncheckedPaths on the UI thread while Plan
             // reads this set.
-            var excl = new HashSet<string>(unchecked_, StringComparer.OrdinalIgnoreCase);
+            var excl = new HashSet<string>(uncheckedPaths, StringComparer.OrdinalIgnoreCase);
 
             // 목록을 만드는 동안에도 창은 멈추지 않는다 — 새로 고르면 이전 작업은 멈춘다
             var cts = new System.Threading.CancellationTokenSource();
